@@ -161,7 +161,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                 }
             }
 
-            var logType = uploadResult ? FolderManager.LogType.UPLOADED : FolderManager.LogType.FAILED_UPLOAD;
+            var logType = uploadResult ? FolderManager.LogType.UPLOADED : FolderManager.LogType.FAILED;
             _folderManager.WriteToLog(logType, $"[{DateTime.UtcNow:yyyy-MM-dd H:mm:ss} UTC] {fileToUpload.FullName}");
 
             return uploadResult;
@@ -215,9 +215,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                     {
                         abortUpload = true;
                         LOG.Error($"FAILED sending [{fileToUpload}]");
-                        // With retainOriginal false, the file is meant to leave its source
-                        // location.
-                        FolderManager.CopyToRetryLater(fileToUpload, retainOriginal: false);
+                        // Moved, not copied: the file leaves its source location.
+                        FolderManager.CopyToRetryLater(fileToUpload, moveInstead: true);
                         LOG.WarnFormat("Collected file [{0}] to resend later", fileToUpload);
                         LOG.WarnFormat("WARNING: All remaining files will be handled for later retransmission");
                     }
@@ -225,7 +224,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                 else
                 {
                     LOG.WarnFormat("Collecting file [{0}] to resend later", fileToUpload);
-                    FolderManager.CopyToRetryLater(fileToUpload, retainOriginal: false);
+                    FolderManager.CopyToRetryLater(fileToUpload, moveInstead: true);
                 }
             }
 

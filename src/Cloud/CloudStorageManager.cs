@@ -86,7 +86,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
             _cloudClient.FlushFailedFiles(_container, (file) =>
             {
                 var result = HashStore.Instance.Validate(file);
-                if (result != HashStore.HashMatchingResult.SUCCESS)
+                if (result != HashStore.HashMatchingResult.Match)
                 {
                     var message = string.Format("-- SECURITY WARNING -- Backlog file {0} has been tampered with, won't be uploaded -- Result : '{1}'", file, result);
                     LOG.Error(message);

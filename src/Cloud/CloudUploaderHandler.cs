@@ -196,7 +196,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
 
         public bool IsTransmissionDisabled()
         {
-            if (!BaseTouchpointAnalyticsClientProperties.TransmissionEnabled)
+            if (!BaseTouchpointAnalyticsClientPropertiesIni.TransmissionEnabled)
             {
                 LOG.Warn("*** UPLOAD DISABLED, ADDING TO BACKLOG (retry-later) ***");
                 return true;

@@ -5,20 +5,6 @@ using IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils;
 
 namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
 {
-    public enum ConnectionPolicy
-    {
-        /// <summary>
-        /// Connect the the Amazon KinesisStreams cloud service.
-        /// </summary>
-        AMAZON_KINESIS,
-    }
-
-    public enum ConnectionType
-    {
-        AMAZON_KINESIS,
-        INVALID
-    };
-
     /// <summary>
     /// Fluent builder: SetAmazonProperties must be called before Build, or Build throws
     /// ArgumentNullException.
