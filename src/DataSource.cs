@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using IXVEVO.TouchpointAnalyticsClient.API.History;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Exceptions;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 

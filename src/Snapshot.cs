@@ -4,11 +4,9 @@ using System.IO;
 using System.Collections.ObjectModel;
 using System.Diagnostics.Eventing.Reader;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Exceptions;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Globalization;
 
 namespace IXVEVO.TouchpointAnalyticsClient.API
 {

@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
-using IXVEVO.TouchpointAnalyticsClient.Commons.Utility;
 using IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps.Meta;
 
 
