@@ -27,7 +27,6 @@ using TouchpointAnalyticsClientAPI.Code.Cloud.Utils;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using Enums = IXVEVO.TouchpointAnalyticsClient.Commons.Enums;
-using TACDevicePolicyHelper = IXVEVO.TouchpointAnalyticsClient.Commons.Helper.TACDevicePolicyHelper;
 
 namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
 {
@@ -1305,6 +1304,69 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
         /// </summary>
         public override bool FileExists(string container, string fileName)
         {
+            return false;
+        }
+
+        /// <summary>
+        /// The names of the Kinesis streams (all pages of ListStreams); empty when they cannot be listed.
+        /// </summary>
+        public override List<string> ListContainers()
+        {
+            var streams = new List<string>();
+            try
+            {
+                ListStreamsResponse page;
+                do
+                {
+                    page = _kinesisClient.ListStreams(new ListStreamsRequest { ExclusiveStartStreamName = streams.LastOrDefault() });
+                    streams.AddRange(page.StreamNames ?? new List<string>());
+                } while (page.HasMoreStreams == true);
+            }
+            catch (Exception e)
+            {
+                LOG.Error("Unable to list the Kinesis streams: ", e);
+            }
+            return streams;
+        }
+
+        /// <summary>
+        /// The shard ids of the stream (ListShards), the units a stream keeps its records in; empty when they cannot be listed.
+        /// </summary>
+        public override List<string> ListFiles(string container)
+        {
+            var shards = new List<string>();
+            try
+            {
+                var request = new ListShardsRequest { StreamName = container };
+                do
+                {
+                    var page = _kinesisClient.ListShards(request);
+                    shards.AddRange((page.Shards ?? new List<Shard>()).Select(shard => shard.ShardId));
+                    request = new ListShardsRequest { NextToken = page.NextToken };
+                } while (!string.IsNullOrEmpty(request.NextToken));
+            }
+            catch (Exception e)
+            {
+                LOG.Error("Unable to list the shards of stream " + container + ": ", e);
+            }
+            return shards;
+        }
+
+        /// <summary>
+        /// Records in a stream cannot be deleted (as FileExists, this knows no file in a stream), so this logs and reports false.
+        /// </summary>
+        public override bool DeleteFile(string container, string fileName, bool wasOngoing = false)
+        {
+            LOG.WarnFormat("Records in stream [{0}] cannot be deleted, [{1}] stays", container, fileName);
+            return false;
+        }
+
+        /// <summary>
+        /// Records in a stream cannot be renamed (as FileExists, this knows no file in a stream), so this logs and reports false.
+        /// </summary>
+        public override bool RenameFile(string sourcePath, string destPath)
+        {
+            LOG.WarnFormat("Records in a stream cannot be renamed: [{0}] -> [{1}]", sourcePath, destPath);
             return false;
         }
 
