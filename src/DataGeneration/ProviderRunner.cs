@@ -83,6 +83,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 		var providerList = new List<Commons.Provider>();
 		var eventIntensiveProviderList = new List<Commons.Provider>();
 		DateTime startTimeInUtc = DateTime.UtcNow;
+		var performanceCounter = new ProcessPerformanceCounter(Process.GetCurrentProcess().ProcessName);
+		performanceCounter.StartCollecting();
 
 		GetScheduledProvidersName(providers);
 		providers.ForEach((provider) =>
@@ -109,6 +111,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 		ProcessProviders(eventIntensiveProviderList, TimeSpan.FromMinutes(15));
 
 		var totalTimeSpent = DateTime.UtcNow - startTimeInUtc;
+		performanceCounter.StopCollecting();
 
 		EventLogUtils.WriteEntryInEvents(
 			String.Format("Providers finished running. {0} total new dataclasses:\n{1}",
@@ -116,6 +119,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 						string.Join("\n", _providerResult.ToArray())),
 				EventLogEntryType.Information, WindowsEventCodes.ProviderRunnerFinished);
 
+		CollectStatus(performanceCounter, providers.Count, totalTimeSpent);
 		_collector.Flush();
 		return _collector.SerializedFiles;
 	}
