@@ -1,0 +1,29 @@
+using System;
+using System.Globalization;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
+{
+    /// <summary>
+    /// Tells where this machine is, from its settings.
+    /// </summary>
+    public static class GeoHelper
+    {
+        /// <summary>
+        /// The ISO 3166 two-letter country of the system locale (WMI Win32_OperatingSystem.Locale,
+        /// a hex LCID such as "0409" for en-US, gives "US"). Throws when the locale names no
+        /// country, e.g. the invariant locale "007F".
+        /// </summary>
+        public static string GetCountryISOWmi()
+        {
+            ProviderDataQuery query = new ProviderDataQuery("SELECT Locale FROM Win32_OperatingSystem");
+            if (!query.MoveNext())
+            {
+                throw new InvalidOperationException("WMI returned no operating system.");
+            }
+            int lcid = int.Parse(query.ReadString("Locale"), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            query.MoveNext();   // past the only row: closes the query
+            return new RegionInfo(lcid).TwoLetterISORegionName;
+        }
+    }
+}
