@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using log4net;
 using Newtonsoft.Json;
 
@@ -122,14 +123,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
                     kept[entry.Key] = entry.Value;
                 }
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(_storePath));
-            var temp = _storePath + ".tmp";
-            File.WriteAllText(temp, JsonConvert.SerializeObject(kept, Formatting.Indented));
-            if (File.Exists(_storePath))
-            {
-                File.Delete(_storePath);
-            }
-            File.Move(temp, _storePath);
+            FileSystemUtils.ReplaceAllText(_storePath, JsonConvert.SerializeObject(kept, Formatting.Indented));
         }
     }
 }

@@ -29,5 +29,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             return File.ReadLines(path).FirstOrDefault();
         }
+
+        /// <summary>
+        /// Writes <paramref name="content"/> to a temporary file beside <paramref name="path"/> and
+        /// then puts it in place, so a reader in another process sees the old file or the new one,
+        /// never a missing or half-written one.
+        /// </summary>
+        internal static void ReplaceAllText(string path, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var temp = path + ".tmp";
+            File.WriteAllText(temp, content);
+            if (File.Exists(path))
+            {
+                File.Replace(temp, path, null);
+            }
+            else
+            {
+                File.Move(temp, path);
+            }
+        }
     }
 }

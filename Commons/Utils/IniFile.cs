@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
@@ -64,14 +65,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     }
                 }
 
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                var temp = FilePath + ".tmp";
-                File.WriteAllLines(temp, lines);
-                if (File.Exists(FilePath))
-                {
-                    File.Delete(FilePath);
-                }
-                File.Move(temp, FilePath);
+                FileSystemUtils.ReplaceAllText(FilePath, string.Concat(lines.Select(l => l + Environment.NewLine)));
             }
         }
 
