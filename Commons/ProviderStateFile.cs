@@ -1,5 +1,6 @@
 using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons
 {
@@ -22,8 +23,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         /// </summary>
         public void WriteToFile(string content)
         {
-            Directory.CreateDirectory(_file.DirectoryName);
-            File.WriteAllText(_file.FullName, content);
+            FileSystemUtils.ReplaceAllText(_file.FullName, content);
             HashStore.Instance.UpdateHash(_file.FullName);
         }
     }

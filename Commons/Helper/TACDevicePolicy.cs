@@ -5,6 +5,7 @@ using System.Linq;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -95,8 +96,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
             {
                 var record = JObject.FromObject(this, JsonSerializer.Create(new JsonSerializerSettings { Converters = { new StringEnumConverter() } }));
                 record["Time"] = DateTime.UtcNow;
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, record.ToString());
+                FileSystemUtils.ReplaceAllText(FilePath, record.ToString());
             }
             catch (Exception e)
             {

@@ -75,13 +75,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
             lock (_lock)
             {
                 var hashes = Load();
+                // Save drops the record of a file that no longer exists.
                 if (File.Exists(fullPath))
                 {
                     hashes[fullPath] = ComputeHash(fullPath);
-                }
-                else
-                {
-                    hashes.Remove(fullPath);
                 }
                 Save(hashes);
             }

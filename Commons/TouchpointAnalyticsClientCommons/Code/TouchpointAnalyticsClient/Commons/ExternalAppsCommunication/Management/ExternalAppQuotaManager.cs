@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using Newtonsoft.Json;
 
 namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.ExternalAppsCommunication.Management
@@ -27,8 +28,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
                 long used;
                 usage.TryGetValue(name, out used);
                 usage[name] = used + count;
-                Directory.CreateDirectory(ExternalAppsConstants.BASE_FOLDER);
-                File.WriteAllText(USAGE_FILE, JsonConvert.SerializeObject(usage));
+                FileSystemUtils.ReplaceAllText(USAGE_FILE, JsonConvert.SerializeObject(usage));
             }
         }
 
