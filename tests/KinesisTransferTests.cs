@@ -10,7 +10,6 @@ using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Enums;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Model;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using Newtonsoft.Json.Linq;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
@@ -134,15 +133,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         }
 
         /// <summary>
-        /// An encrypted data file in the data folder, as the client writes it.
+        /// A data file with new content.
         /// </summary>
         private static FileInfo WriteDataFile(out string content)
         {
             content = new JObject { ["id"] = Guid.NewGuid().ToString(), ["text"] = "Grüße" }.ToString();
-            var file = new FileInfo(Path.Combine(TestData.Folder, "JSON Files", "Kinesis_" + Guid.NewGuid().ToString("N") + ".json"));
-            file.Directory.Create();
-            File.WriteAllText(file.FullName, CryptoUtils.EncryptString(content));
-            return file;
+            return TestData.WriteDataFile(content);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using Newtonsoft.Json.Linq;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
@@ -60,6 +61,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Directory.CreateDirectory(Folder);
             File.WriteAllText(ConfigurationPath, config.ToString());
             return new Restore(previous);
+        }
+
+        /// <summary>
+        /// An encrypted data file in the data folder, as the client writes it.
+        /// </summary>
+        public static FileInfo WriteDataFile(string content)
+        {
+            var file = new FileInfo(Path.Combine(Folder, "JSON Files", "Data_" + Guid.NewGuid().ToString("N") + ".json"));
+            file.Directory.Create();
+            File.WriteAllText(file.FullName, CryptoUtils.EncryptString(content));
+            return file;
         }
 
         private class Restore : IDisposable

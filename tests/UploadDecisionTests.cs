@@ -91,7 +91,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                     _undo.Add(TestData.Configure("transfer.throttlingPercentage", 49));
                     break;
             }
-            var file = WriteDataFile("{\"b\":2}");
+            var file = TestData.WriteDataFile("{\"b\":2}");
             int before = _standIns.ReadRecords().Count;
 
             var handler = new CloudUploaderHandler();
@@ -139,17 +139,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.False(File.Exists(Path.Combine(Uploaded, backlog[1])));
             var entries = new EventLog(EventLogUtils.DEFAULT_LOG).Entries.Cast<EventLogEntry>();
             Assert.Contains(entries, e => e.InstanceId == (long)WindowsEventCodes.TA_FILE_TAMPERED && e.Message.Contains(backlog[1]));
-        }
-
-        /// <summary>
-        /// An encrypted data file in the data folder, as the client writes it.
-        /// </summary>
-        private static FileInfo WriteDataFile(string content)
-        {
-            var file = new FileInfo(Path.Combine(TestData.Folder, "JSON Files", "Decision_" + Guid.NewGuid().ToString("N") + ".json"));
-            file.Directory.Create();
-            File.WriteAllText(file.FullName, CryptoUtils.EncryptString(content));
-            return file;
         }
 
         /// <summary>
