@@ -62,10 +62,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         [Fact]
         public void ValidEventsOfConfiguredAppsWithinQuotaAreCollectedAndTheRestReported()
         {
+            // AppC (configured) and AppD (not configured) have metadata and no data folder.
+            var views = "{\"name\":\"Views\",\"id\":\"10.7\",\"version\":\"1\",\"fields\":[{\"id\":\"1\",\"name\":\"N\",\"type\":\"long\",\"nullable\":false}]}";
+            Metadata("AppC", views);
+            Metadata("AppD", views);
+            var configs = new[] { "AppA,10.5,2", "AppC,10.7,2" };
             FileVersioning.Instance.BeginTransaction();
             try
             {
-                using (TestData.Configure("providers.HPApps.configs", new[] { "AppA,10.5,2" }))
+                using (TestData.Configure("providers.HPApps.configs", configs))
                 {
                     var files = ProviderInstall.Run();
 
@@ -93,11 +98,29 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.Contains("Field can't be null", messages);
             Assert.Contains("class ID 10.5 and version 9", messages);
             Assert.Contains("Quota exceeded for day: 20240101", messages);
-            Assert.Contains("This app isn't on configuration", Messages("AppB"));
+            Assert.Contains("This app isn't on configuration", Messages("AppD"));
+            Assert.Contains("Found 0 new files", Messages("AppC"));
 
             var state = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.ProviderStateFolder, typeof(HPAppsProvider).FullName + ".dat"));
-            Assert.Equal(new[] { "AppA" }, JArray.Parse(File.ReadAllText(state.FullName)).Select(s => (string)s["AppName"]));
+            Assert.Equal(new[] { "AppA", "AppC" }, JArray.Parse(File.ReadAllText(state.FullName)).Select(s => (string)s["AppName"]).OrderBy(n => n));
             Assert.Equal(HashStore.HashMatchingResult.Match, HashStore.Instance.Validate(state.FullName));
+
+            // A second run neither reads nor deletes the messages log of the first.
+            FileVersioning.Instance.BeginTransaction();
+            try
+            {
+                using (TestData.Configure("providers.HPApps.configs", configs))
+                {
+                    ProviderInstall.Run();
+                }
+            }
+            finally
+            {
+                FileVersioning.Instance.Commit();
+            }
+            messages = Messages("AppA");
+            Assert.Contains("Quota exceeded for day: 20240101", messages);
+            Assert.Contains("Found 0 new files", messages);
         }
 
         [Fact]

@@ -497,8 +497,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
         }
 
         /// <summary>
-        /// Every file in the app folder is returned, including the __messages.log written by
-        /// LogMessage.
+        /// Every file in the app folder is returned, except the __messages.log written by
+        /// LogMessage; a missing app folder is created.
         /// </summary>
         private List<FileInfo> GetFilesForApp(HPAppMetadata app)
         {
@@ -506,8 +506,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
             DirectoryInfo appDirectory = new DirectoryInfo(Path.Combine(_baseDataClassDirectory.FullName, app.AppName));
             List<FileInfo> files = new List<FileInfo>();
 
-            // GetFiles throws when the app folder does not exist.
-            foreach (FileInfo file in appDirectory.GetFiles())
+            appDirectory.Create();
+            foreach (FileInfo file in appDirectory.GetFiles().Where(x => x.Name != "__messages.log"))
             {
                 files.Add(file);
 
@@ -621,8 +621,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
 
         private void LogMessage(MessageLevel level, DirectoryInfo baseDirectory, string appName, string message)
         {
-            // Each app folder gets its own __messages.log; appending throws if the app folder does
-            // not exist.
+            // Each app folder gets its own __messages.log; the folder is created when missing.
+            Directory.CreateDirectory(Path.Combine(baseDirectory.FullName, appName));
             File.AppendAllText(Path.Combine(baseDirectory.FullName, appName, "__messages.log"), String.Format("{0:yyy-MM-dd HH:mm:ss} {1,5} {2}{3}", DateTime.Now, level.ToString(), message, Environment.NewLine));
         }
 
