@@ -16,14 +16,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         /// </summary>
         public static string GetCountryISOWmi()
         {
-            ProviderDataQuery query = new ProviderDataQuery("SELECT Locale FROM Win32_OperatingSystem");
-            if (!query.MoveNext())
+            string locale = ProviderDataQuery.ReadFirst("SELECT Locale FROM Win32_OperatingSystem", "Locale");
+            if (locale == null)
             {
-                throw new InvalidOperationException("WMI returned no operating system.");
+                throw new InvalidOperationException("WMI returned no operating system locale.");
             }
-            int lcid = int.Parse(query.ReadString("Locale"), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            query.MoveNext();   // past the only row: closes the query
-            return new RegionInfo(lcid).TwoLetterISORegionName;
+            return new RegionInfo(int.Parse(locale, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).TwoLetterISORegionName;
         }
     }
 }

@@ -86,6 +86,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// Runs <paramref name="wmiQuery"/> and reads <paramref name="prop"/> of its first row as a
+        /// string; null when there is no row or the value is null.
+        /// </summary>
+        internal static string ReadFirst(string wmiQuery, string prop)
+        {
+            var query = new ProviderDataQuery(wmiQuery);
+            if (!query.MoveNext())
+            {
+                return null;
+            }
+            var value = query.ReadString(prop);
+            // Reading to the end closes the query.
+            while (query.MoveNext())
+            {
+            }
+            return value;
+        }
+
         private object Read(string prop)
         {
             if (_current == null)

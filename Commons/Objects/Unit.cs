@@ -38,8 +38,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
         {
             var unit = new Unit
             {
-                SerialNumber = ReadFirst("SELECT SerialNumber FROM Win32_BIOS", "SerialNumber"),
-                Uuid = ReadFirst("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID")
+                SerialNumber = ProviderDataQuery.ReadFirst("SELECT SerialNumber FROM Win32_BIOS", "SerialNumber"),
+                Uuid = ProviderDataQuery.ReadFirst("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID")
             };
             try
             {
@@ -51,21 +51,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
                 unit.EventCountryCode = string.Empty;
             }
             return unit;
-        }
-
-        private static string ReadFirst(string wql, string property)
-        {
-            var query = new ProviderDataQuery(wql);
-            if (!query.MoveNext())
-            {
-                return null;
-            }
-            var value = query.ReadString(property);
-            // Reading to the end closes the query.
-            while (query.MoveNext())
-            {
-            }
-            return value;
         }
 
         public override bool Equals(object obj)
