@@ -23,6 +23,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             "{\"10.5\":{\"V\":\"9\",\"DT\":\"20240101T100004\",\"1\":7}}");
         private readonly string _big = DataFile("AppA", "20240101_big.json",
             "{\"10.5\":{\"V\":\"1\",\"DT\":\"20240101T100005\",\"1\":99,\"2\":\"" + new string('x', 3000) + "\"}}");
+        private readonly string _short = DataFile("AppA", "a.json",
+            "{\"10.5\":{\"V\":\"1\",\"DT\":\"20240101T100007\",\"1\":6}}");
         private readonly string _other = DataFile("AppB", "20240101_b.json",
             "{\"10.6\":{\"V\":\"1\",\"DT\":\"20240101T100006\",\"1\":1}}");
 
@@ -74,7 +76,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 {
                     var files = ProviderInstall.Run();
 
-                    var record = ProviderInstall.Records(files, "10.5").Single();
+                    // A name shorter than a day key is its own day and is collected too.
+                    var records = ProviderInstall.Records(files, "10.5");
+                    Assert.Equal(new[] { 5, 6 }, records.Select(r => (int)r["1"]).OrderBy(n => n));
+                    var record = records.Single(r => (int)r["1"] == 5);
                     Assert.Equal("sess1", (string)record["S.3"]);
                     Assert.Equal("20240101T100000", (string)record["S.DT"]);
                     Assert.Equal(5, (int)record["1"]);
@@ -83,6 +88,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                     Assert.Empty(ProviderInstall.Records(files, "10.6"));
                 }
                 Assert.False(File.Exists(_small));
+                Assert.False(File.Exists(_short));
                 Assert.True(File.Exists(_big));
             }
             finally

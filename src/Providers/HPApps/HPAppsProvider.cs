@@ -132,9 +132,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
                 List<FileInfo> filesToProcess = new List<FileInfo>();
 
                 // Files are grouped by the first 8 characters of their name, taken as the day key
-                // for quota accounting; a name shorter than 8 characters makes Substring throw and
-                // aborts the whole collection run.
-                Dictionary<string, List<FileInfo>> daysWithFiles = GetFilesForApp(metadata).GroupBy(x => x.Name.Substring(0, 8)).ToDictionary(files => files.Key, files => files.ToList());
+                // for quota accounting; a shorter name is its own day key.
+                Dictionary<string, List<FileInfo>> daysWithFiles = GetFilesForApp(metadata).GroupBy(x => x.Name.Substring(0, Math.Min(x.Name.Length, 8))).ToDictionary(files => files.Key, files => files.ToList());
 
                 if (ConfigurationValidation)
                 {
