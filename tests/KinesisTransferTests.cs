@@ -89,6 +89,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.Equal(before + 1, records.Count);
             Assert.Equal(content, Decode(records.Last()));
             Assert.True(refused.Exists);
+            client.Dispose();
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils;
@@ -139,6 +140,48 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.False(File.Exists(Path.Combine(Uploaded, backlog[1])));
             var entries = new EventLog(EventLogUtils.DEFAULT_LOG).Entries.Cast<EventLogEntry>();
             Assert.Contains(entries, e => e.InstanceId == (long)WindowsEventCodes.TA_FILE_TAMPERED && e.Message.Contains(backlog[1]));
+        }
+
+        [Fact]
+        public void MonitorDataSavedBeforeAuthorizationWaitsInTheBacklog()
+        {
+            TouchpointAnalyticsClientGeneralConfiguration.OptIn = true;
+            // A process that has not passed authorization yet.
+            var authenticated = typeof(AuthorizationController).GetField("_AUTHENTICATED", BindingFlags.NonPublic | BindingFlags.Static);
+            var previous = authenticated.GetValue(null);
+            authenticated.SetValue(null, false);
+            _undo.Add(new Undo(() => authenticated.SetValue(null, previous)));
+
+            Assert.True(new CloudUploaderHandler().SaveToDisk("{\"d\":1}", "SystemMonitor"));
+
+            var saved = Directory.GetFiles(Path.Combine(TestData.Folder, "JSON Files"), "SystemMonitor_*.json").Single();
+            Assert.True(File.Exists(Path.Combine(RetryLater, Path.GetFileName(saved))));
+        }
+
+        [Fact]
+        public void QueueFoldersReportFailedCopiesAndKeepTheirOwnLimits()
+        {
+            var manager = new FolderManager(typeof(UploadDecisionTests));
+            var locked = TestData.WriteDataFile("{\"e\":1}");
+            FileInfo destination;
+            using (new FileStream(locked.FullName, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.False(manager.CopyToUploaded(locked.FullName, out destination));
+                Assert.False(manager.CopyToRetryLater(locked.FullName, out destination));
+                Assert.False(manager.CopyToRetryMonitorLater(locked.FullName, out destination));
+            }
+            Assert.False(File.Exists(destination.FullName));
+
+            // Room for one data file in each folder.
+            var size = locked.Length;
+            _undo.Add(TestData.Configure("general.backlogSizeMB", size * 1.5 / (1024 * 1024)));
+            manager = new FolderManager(typeof(UploadDecisionTests));
+            Assert.True(manager.CopyToRetryLater(locked.FullName, out destination));
+            Assert.True(manager.CopyToRetryMonitorLater(TestData.WriteDataFile("{\"e\":2}").FullName, out destination));
+            Assert.True(manager.CopyToRetryMonitorLater(TestData.WriteDataFile("{\"e\":3}").FullName, out destination));
+
+            Assert.True(File.Exists(Path.Combine(RetryLater, locked.Name)));
+            Assert.Equal(new[] { destination.FullName }, Directory.GetFiles(Path.Combine(TouchpointAnalyticsClientConstants.TransferInterfaceFolder, "retry-monitor-later")));
         }
 
         /// <summary>

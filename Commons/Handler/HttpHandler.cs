@@ -3,15 +3,10 @@ using System;
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 {
     /// <summary>
-    /// Retry count and bounded exponential backoff of the uploads.
+    /// Bounded exponential backoff of the uploads.
     /// </summary>
     public static class HttpHandler
     {
-        /// <summary>
-        /// Attempts made for one upload.
-        /// </summary>
-        public const int MaxExponentialRetry = 3;
-
         /// <summary>
         /// Wait before the first attempt, in milliseconds.
         /// </summary>

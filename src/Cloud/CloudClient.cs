@@ -134,9 +134,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
 
             LOG.DebugFormat("Starting upload...");
 
-            // The tries argument is not what gets passed here; HttpHandler.MaxExponentialRetry
-            // sets the retry count.
-            bool uploadResult = InternalUploadFile(container, remoteFileName, fileToUpload, HttpHandler.MaxExponentialRetry);
+            bool uploadResult = InternalUploadFile(container, remoteFileName, fileToUpload, tries);
 
             if (uploadResult)
             {
@@ -304,8 +302,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
             catch (WebException exception)
             {
                 // Every WebException is rewrapped as a plain Exception, so callers cannot catch
-                // WebException.
-                throw new Exception($"Error while executing a request. Server returned '{exception.Status.ToString()}' with message: {exception.Response}", exception);
+                // WebException. The error response is read, which closes it, for the message.
+                var content = exception.Response is HttpWebResponse errorResponse ? ReadContentFromResponse(errorResponse) : "";
+                throw new Exception($"Error while executing a request. Server returned '{exception.Status.ToString()}' with message: {content}", exception);
             }
         }
 
@@ -317,10 +316,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                 response.Close();
                 return "";
             }
-            var stream = new StreamReader(response.GetResponseStream());
-            var result = stream.ReadToEnd();
-            response.Close();
-            return result;
+            using (response)
+            using (var stream = new StreamReader(response.GetResponseStream()))
+            {
+                return stream.ReadToEnd();
+            }
         }
 
         /// <summary>
@@ -509,9 +509,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
         public void Dispose()
         {
             Dispose(true);
-            // Passes the mutex rather than this object; the mutex is closed and nulled afterward,
-            // so a second Dispose throws NullReferenceException.
-            GC.SuppressFinalize(_currentUploadsFileLock);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool b)

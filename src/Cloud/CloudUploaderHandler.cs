@@ -57,7 +57,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
 
         /// <summary>
         /// Returns false on any exception, including directory creation, serialization, encryption
-        /// or write failures; the caller only learns success or failure.
+        /// or write failures; the caller only learns success or failure. A saved file that can't
+        /// be uploaded goes to the backlog.
         /// </summary>
         public bool SaveToDisk(string contentToFlush, string monitorName, bool farewell = false)
         {
@@ -96,7 +97,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                 // The file stays on disk either way; a farewell file is only written here, not
                 // uploaded.
                 if (!farewell) // When farewell , we won't upload the content
-                    Process(new List<FileInfo> { info }, true);
+                {
+                    try
+                    {
+                        Process(new List<FileInfo> { info }, true);
+                    }
+                    catch (Exception e)
+                    {
+                        LOG.Error($"Unable to upload [{filePath}], adding it to the backlog. Reason: {e.Message}");
+                        _cloudManager.AddToBacklog(info);
+                    }
+                }
 
                 LOG.Info($"File to be sent succesfully saved at [{filePath}]");
                 return true;

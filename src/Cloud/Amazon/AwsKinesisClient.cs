@@ -739,10 +739,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                             response = _kinesisClient.PutRecord(putRequest);
                             if (response != null && response.HttpStatusCode == System.Net.HttpStatusCode.OK)
                             {                              
-                                // A direct success does not set Action, ActionStatus or the error
-                                // fields. The caller sets Action after checking the response.
+                                // A direct success records its status and clears an error left by
+                                // a failed proxy attempt. The caller sets Action after checking
+                                // the response.
                                 _tacDevicePolicy.Policy = Enums.DevicePolicyEnums.PolicyEnum.Direct;
                                 _tacDevicePolicy.CurrentValue = "Direct";
+                                _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
+                                _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                 _proxyOutputDecision.HadDirectWorked = true;
                             }
                         }
@@ -1225,6 +1229,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                             {                                
                                 _tacDevicePolicy.Policy = Enums.DevicePolicyEnums.PolicyEnum.Direct;
                                 _tacDevicePolicy.CurrentValue = "Direct";
+                                _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
+                                _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                 _proxyOutputDecision.HadDirectWorked = true;
                                 return response;
                             }

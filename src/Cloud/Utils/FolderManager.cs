@@ -65,6 +65,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
 
         private FolderSizeManager _backlogSizeManager;
 
+        private FolderSizeManager _retryMonitorLaterSizeManager;
+
         private FolderSizeManager _uploadedSizeManager;
 
         #region ctor
@@ -150,16 +152,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
                 this._currentUploadsListFile.Create().Close();
             }
 
-            // One limit, in megabytes, is shared by both size managers below. When the key is
+            // One limit, in megabytes, is shared by the size managers below. When the key is
             // missing, 500 MB is used.
             float? maxBacklogSize = TaConfigurationFile.Instance.ReadFloat("general.backlogSizeMB");
 
             var size = maxBacklogSize.HasValue ? maxBacklogSize.Value : DEFAULT_BACKLOG_SIZE;
 
-            // The backlog manager measures only retry-later, yet CopyToRetryMonitorLater also
-            // calls it. Files put in retry-monitor-later are therefore not counted in the backlog
-            // size.
+            // The backlog manager measures only retry-later; retry-monitor-later has its own.
             this._backlogSizeManager = new FolderSizeManager(this._retryLaterFolder, size);
+            this._retryMonitorLaterSizeManager = new FolderSizeManager(this._retryMonitorLaterFolder, size);
             // Creating each manager shrinks its folder right away if the folder is already over
             // the limit, so building a FolderManager can delete files.
             this._uploadedSizeManager = new FolderSizeManager(this._uploadedFolder, size);
@@ -174,15 +175,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
         {
             var file = new FileInfo(filePath);
 
-            // Every failure, including a failed MakeRoomFor, is reported as false. The CopyFile
-            // result is ignored, so a copy that fails inside CopyFile still returns true here.
+            // Every failure, including a failed MakeRoomFor or a copy that fails inside CopyFile,
+            // is reported as false.
             try
             {
                 // Room is made before copying, so the oldest uploaded files are deleted even if
                 // the copy then fails.
                 this._uploadedSizeManager.MakeRoomFor(file);
-                this.CopyFile(this._uploadedFolder, file, moveInstead, out destinationFile);
-                return true;
+                return this.CopyFile(this._uploadedFolder, file, moveInstead, out destinationFile);
             }
             catch (Exception)
             {
@@ -212,8 +212,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
                 // Old backlog files are deleted before the copy is attempted, so a failed copy can
                 // still lose older entries.
                 this._backlogSizeManager.MakeRoomFor(file);
-                this.CopyFile(this._retryLaterFolder, file, moveInstead, out destinationFile);
-                return true;
+                return this.CopyFile(this._retryLaterFolder, file, moveInstead, out destinationFile);
             }
             catch (Exception)
             {
@@ -223,7 +222,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
         }
 
         /// <summary>
-        /// Copies a file to retry monitor later, respecting the backlog limits
+        /// Copies a file to retry monitor later, respecting limits
         /// </summary>
         public bool CopyToRetryMonitorLater(string filePath, out FileInfo destinationFile, bool moveInstead = false)
         {
@@ -231,11 +230,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
 
             try
             {
-                // The limit checked here is the one for the retry-later folder, not for
-                // retry-monitor-later.
-                this._backlogSizeManager.MakeRoomFor(file);
-                this.CopyFile(this._retryMonitorLaterFolder, file, moveInstead, out destinationFile);
-                return true;
+                this._retryMonitorLaterSizeManager.MakeRoomFor(file);
+                return this.CopyFile(this._retryMonitorLaterFolder, file, moveInstead, out destinationFile);
             }
             catch (Exception)
             {

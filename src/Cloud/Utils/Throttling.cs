@@ -49,9 +49,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
 
 
             // step 1, calculate MD5 hash from input
-            MD5 md5 = System.Security.Cryptography.MD5.Create();
             byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
-            byte[] hash = md5.ComputeHash(inputBytes);
+            byte[] hash;
+            using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+            {
+                hash = md5.ComputeHash(inputBytes);
+            }
 
             // oddly weird way to transform BYTE[] into string (according to documentation)
             StringBuilder sb = new StringBuilder();
