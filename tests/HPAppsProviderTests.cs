@@ -140,5 +140,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.True(File.Exists(_small));
             Assert.Contains("Configuration string doesn't match expected format", _install.EventLog);
         }
+
+        [Fact]
+        public void MetadataThatFailsToLoadLeavesTheProviderWithNoApps()
+        {
+            // A second file declaring version 1 of 10.5 again.
+            var folder = Path.Combine(ExternalAppsConstants.METADATA_BASE_FOLDER, "AppA");
+            File.Copy(Path.Combine(folder, "meta.json"), Path.Combine(folder, "again.json"));
+            using (TestData.Configure("providers.HPApps.configs", new[] { "AppA,10.5,2" }))
+            {
+                Assert.Empty(ProviderInstall.Records(ProviderInstall.Run(), "10.5"));
+            }
+
+            Assert.True(File.Exists(_small));
+            Assert.Contains("Unable to parse apps metadata", _install.EventLog);
+            Assert.DoesNotContain("threw an exception", _install.EventLog);
+        }
     }
 }

@@ -95,7 +95,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
                 }
             }
             catch { }
-            return true;
+            return false;
         }
     }
 }

@@ -549,9 +549,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 								fileInfo.Delete();
 							}
 						}
-                        catch (Exception)	
+                        catch (Exception e)	
                         {
-
+							LOG.Error("Unable to read non-provider file " + file + ": " + e.Message);
                         }
                     }
 					//release it

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -60,9 +61,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
                     var dt = sp.GetValue(appSession);
                     if (dt != null)
                     {
-                        // Fixed compact stamp: four-digit year, month, day, a literal T, then
-                        // 24-hour time with no separators.
-                        var dtFormatted = string.Format("{0:yyyyMMdd'T'HHmmss}", dt);
+                        // Fixed compact stamp in the Gregorian calendar: four-digit year, month,
+                        // day, a literal T, then 24-hour time with no separators.
+                        var dtFormatted = string.Format(CultureInfo.InvariantCulture, "{0:yyyyMMdd'T'HHmmss}", dt);
                         // The "S." prefix keeps session keys apart from field keys; JObject.Add
                         // throws on a duplicate name.
                         j.Add("S." + jprop.PropertyName, Newtonsoft.Json.Linq.JToken.FromObject(dtFormatted));
@@ -87,7 +88,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
                     // same stamp format.
                     if (f.Value.GetType() == typeof(DateTime))
                     {
-                        var dtFormatted = string.Format("{0:yyyyMMdd'T'HHmmss}", f.Value);
+                        var dtFormatted = string.Format(CultureInfo.InvariantCulture, "{0:yyyyMMdd'T'HHmmss}", f.Value);
                         j.Add(f.Key, Newtonsoft.Json.Linq.JToken.FromObject(dtFormatted));
                     }
                     else

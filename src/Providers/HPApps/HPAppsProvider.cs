@@ -50,8 +50,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
         }
 
         /// <summary>
-        /// On any failure AppsMetadata remains null, and a later collection will throw when it
-        /// enumerates it.
+        /// On any failure AppsMetadata is left empty, so a later collection finds no app.
         /// </summary>
         internal HPAppsProvider(string customMetadataPath, string customDataClassPath)
         {
@@ -64,6 +63,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
             }
             catch(Exception e)
             {
+                AppsMetadata = new List<HPAppMetadata>();
                 LOG.Error("Unable to parse apps metadata for MetadataPath=" + customMetadataPath + " DataClassPath=" + customDataClassPath, e);
                 EventLogUtils.WriteEntryInEvents("Unable to parse apps metadata: " + e.Message, EventLogEntryType.Information, WindowsEventCodes.PROVIDER_INITIALIZATION_ERRORS, this.Name, EventLogEntryType.Error);
             }
