@@ -122,6 +122,26 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         }
 
         [Fact]
+        public void StoppedCounterKeepsItsReadingsWhileAnotherRuns()
+        {
+            string name = "pmpair" + Process.GetCurrentProcess().Id;
+            StartCopy("/bin/sleep", name, "2");
+            var first = new ProcessPerformanceCounter(name, 200);
+            var second = new ProcessPerformanceCounter(name, 200);
+            first.StartCollecting();
+            second.StartCollecting();
+            Thread.Sleep(1000);
+            first.StopCollecting();
+            Assert.NotNull(first.AverageMemoryUsage);
+
+            // The process ends; the stopped counter no longer looks for it.
+            Thread.Sleep(2000);
+            second.StopCollecting();
+            Assert.NotNull(first.AverageMemoryUsage);
+            Assert.Null(second.AverageMemoryUsage);
+        }
+
+        [Fact]
         public void KillGpuProcessByParentIdEndsOnlyTheParentsGpuChildren()
         {
             string gpu = "tagpu" + Process.GetCurrentProcess().Id;

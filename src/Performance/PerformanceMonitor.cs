@@ -186,9 +186,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 SystemNetworkOut = wifiOUT / 1024.0
             };
 
-            // This add happens without taking the lock on AllSnapshots that
-            // FlushSnapshotsToCsvFile holds while it writes.
-            AllSnapshots.Add(snapshot);
+            // Takes the lock on AllSnapshots that FlushSnapshotsToCsvFile holds while it writes.
+            lock (AllSnapshots)
+            {
+                AllSnapshots.Add(snapshot);
+            }
             if (SnapshotGenerated != null)
             {
                 SnapshotGenerated(snapshot);

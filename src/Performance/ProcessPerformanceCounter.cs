@@ -43,12 +43,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
         private PerformanceCounter _ioWriteCounter;
         private PerformanceCounter _memoryCounter;
         private PerformanceCounter _memoryPeakCounter;
-        /// <summary>
-        /// These timers are static, so every instance shares them. Starting a second counter
-        /// replaces the first one's timers, and StopCollecting then stops only the newest.
-        /// </summary>
-        private static Timer _samplerTimer;
-        private static Timer _processFinderTimer;
+        private Timer _samplerTimer;
+        private Timer _processFinderTimer;
+        private readonly object _processFinderLock = new object();
         private long _sampleInterval;
         
         private double _currentCpu;
@@ -301,9 +298,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
         /// <param name="state"></param>
         private void ProcessFinder(object state)
         {
-            // Locks on the array in _processesFound, but a new array is assigned to that field on
-            // every run, so each run can take a different lock object.
-            lock (_processesFound)
+            // One lock for all runs, so runs that overlap take turns.
+            lock (_processFinderLock)
             {
                 Process[] newProcesses = null;
                 try
@@ -311,11 +307,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                     newProcesses = Process.GetProcessesByName(_process);
                     // On a change from no matching process to at least one, the counters are
                     // rebuilt, the totals are reset and sampling starts. While processes keep
-                    // running, nothing is rebuilt.
+                    // running, the counters are rebuilt only when they failed to prime or read.
                     if (_processesFound.Length == 0 && newProcesses.Length != 0)
                     {
                         UpdateCounterObjects();
                         _samplerTimer = new Timer(this.CollectorTick, null, 0, _sampleInterval);
+                    }
+                    else if (newProcesses.Length != 0 && !_processCountersOk)
+                    {
+                        UpdateCounterObjects();
                     }
 
                     // When the last matching process exits, sampling stops and the readings become
@@ -399,6 +399,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
         {
             try
             {
+                foreach (var counter in new[] { _cpuCounter, _ioReadCounter, _ioWriteCounter, _memoryCounter, _memoryPeakCounter })
+                {
+                    counter?.Dispose();
+                }
                 // Counters are bound to the process name as the instance name. When several
                 // processes share that name, only one instance is measured.
                 _cpuCounter = Commons.Utils.PerformanceCounterUtils.CreatePrefCounterInstance("Process", "% Processor Time", _process);
@@ -420,7 +424,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
             {
                 // Rate counters need a first sample to compare against, and the first NextValue
                 // call returns 0. This call primes them. Any failure here, including a counter
-                // that was not created, leaves the readings null.
+                // that was not created, leaves the readings null until ProcessFinder rebuilds
+                // the counters.
                 _cpuCounter.NextValue();
                 _ioReadCounter.NextValue();
                 _ioWriteCounter.NextValue();
@@ -428,8 +433,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 _memoryPeakCounter.NextValue();
                 _processCountersOk = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LOG.Warn("Unable to prime the performance counters", ex);
                 _processCountersOk = false;
             }
         }
