@@ -47,10 +47,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.API
                 UseShellExecute = false
             });
             
-            // Raising events must be on for Exited to fire. The process id is captured now, while
-            // the process is still running, so the handler can use it after the process ends.
+            // Raising events must be on for Exited to fire. The handler reads the process id once
+            // the process has ended, then releases the process object.
             process.EnableRaisingEvents = true;
-            process.Exited += (sender, e) => TouchpointAnalyticsClient_Exited(sender, e, process.Id);
+            process.Exited += (sender, e) =>
+            {
+                TouchpointAnalyticsClient_Exited(sender, e, process.Id);
+                process.Dispose();
+            };
 
             if (waitUntilFinished)
             {

@@ -32,6 +32,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Configuration
                 // and either failing lands in the catch.
                 return JsonConvert.DeserializeObject<TransferConfiguration>(CryptoUtils.DecryptString(File.ReadAllText(CONFIGURATION_FILE_PATH)));
             }
+            catch (IOException)
+            {
+                // The file could not be read this time (e.g. it is being written): it is kept.
+                return null;
+            }
             catch (Exception)
             {
                 // there is no point to keep corrupted file, defaults are used instead

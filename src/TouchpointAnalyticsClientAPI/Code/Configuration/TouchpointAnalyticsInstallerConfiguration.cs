@@ -35,9 +35,11 @@ namespace TouchpointAnalyticsClientAPI.Code.Configuration
                     FileName = INSTALLER_APP_FULL_PATH,
                     Arguments = taInstallerArguments
                 };
-                var proc = Process.Start(startInfo);
-                // Blocks the caller until the installer process has finished.
-                proc.WaitForExit();
+                using (var proc = Process.Start(startInfo))
+                {
+                    // Blocks the caller until the installer process has finished.
+                    proc.WaitForExit();
+                }
             }
             else
             {
