@@ -258,8 +258,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             {
                 FileInfo outFile;
                 // No size manager is called, so this folder can grow without bound.
-                this.CopyFile(this._malformedFolder, new FileInfo(filePath), moveInstead, out outFile);
-                return true;
+                return this.CopyFile(this._malformedFolder, new FileInfo(filePath), moveInstead, out outFile);
             }
             catch (Exception)
             {
@@ -275,8 +274,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             try
             {
                 FileInfo outFile;
-                this.CopyFile(this._sizeExceededFolder, new FileInfo(filePath), moveInstead, out outFile);
-                return true;
+                return this.CopyFile(this._sizeExceededFolder, new FileInfo(filePath), moveInstead, out outFile);
             }
             catch (Exception)
             {
