@@ -216,7 +216,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                         // Enum.GetHashCode returns the underlying integer
                                                         // value, so this stores the numeric enum value as
                                                         // the error code.
-                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                         _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
                                                         return true;
@@ -238,13 +238,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                             {
                                                 useAuthProxy = true;
                                             }
-                                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;                                            
                                             LOG.Warn("Cognito GetID web exception occured, Details: " + ex.Message);
                                         }
                                         catch (Exception ex)
                                         {
-                                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;                                            
 
                                             string errorMessage = "Cognito GetID exception, continue with different proxy + "
@@ -337,7 +337,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     }
                                                                     catch (Exception ex)
                                                                     {
-                                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;                                                                       
                                                                         LOG.Warn("Cognito GetID exception, continue with different proxy + " + ex.Message);
                                                                     }
@@ -358,7 +358,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                                     _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                                     _proxyOutputDecision.HadProxyWorked = true;
-                                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                                     _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
                                                                     return true;
@@ -403,7 +403,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                                 _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                                 _proxyOutputDecision.HadProxyWorked = true;
-                                                                _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                                _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                                 _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                                 _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
                                                                 return true;
@@ -417,7 +417,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;                                                  
                                                     LOG.Warn("Cognito GetID exception, continue with different proxy + " + ex.Message);
                                                 }
@@ -499,7 +499,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                         _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                         _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                         _proxyOutputDecision.HadProxyWorked = true;
-                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                         _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
                                                         return true;
@@ -521,7 +521,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                             {
                                                 useAuthProxy = true;
                                             }
-                                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
+                                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
                                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException;
                                             LOG.Warn("Amazon Kinesis Exception Without Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + " ." );
                                         }
@@ -531,13 +531,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                             {
                                                 useAuthProxy = true;
                                             }
-                                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
+                                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
                                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException;
                                             LOG.Warn("Web Exception Without Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + " .");
                                         }
                                         catch (Exception ex)
                                         {
-                                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
 
                                             string errorMessage = "General Exception Without Auth Proxy when trying to retrieve remote content. Details: " + ex.Message;
@@ -616,19 +616,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     }
                                                                     catch (AmazonKinesisException ex)
                                                                     {
-                                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
+                                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
                                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException;
                                                                         LOG.Warn("Amazon Kinesis Exception User Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + " .");
                                                                     }
                                                                     catch (System.Net.WebException ex)
                                                                     {
-                                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
+                                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
                                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException;
                                                                         LOG.Warn("Web Exception User Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + " .");
                                                                     }
                                                                     catch (Exception ex)
                                                                     {
-                                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
                                                                         LOG.Warn("General Exception User Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + ".");
                                                                     }
@@ -645,7 +645,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                                     _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                                     _proxyOutputDecision.HadProxyWorked = true;
-                                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                                     _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
                                                                     return true;
@@ -683,7 +683,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                                 _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                                 _proxyOutputDecision.HadProxyWorked = true;
-                                                                _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                                _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                                 _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                                 _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
                                                                 return true;
@@ -697,19 +697,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 }
                                                 catch (AmazonKinesisException ex)
                                                 {
-                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
+                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException;
                                                     LOG.Warn("Amazon Kinesis Exception Computer Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + " .");
                                                 }
                                                 catch (System.Net.WebException ex)
                                                 {
-                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
+                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException.GetHashCode();
                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.KinesisException;
                                                     LOG.Warn("Web Exception Computer Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + " .");
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
                                                     LOG.Warn("General Exception Computer Auth Proxy when trying to retrieve remote content. Details: " + ex.Message + ".");
                                                 }
@@ -745,14 +745,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                 _tacDevicePolicy.Policy = Enums.DevicePolicyEnums.PolicyEnum.Direct;
                                 _tacDevicePolicy.CurrentValue = "Direct";
                                 _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
-                                _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                 _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                 _proxyOutputDecision.HadDirectWorked = true;
                             }
                         }
                         catch(Exception ex)
                         {
-                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
+                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy;
                             LOG.Warn(string.Format("Kinesis Put Record Failure {0}", ex));
                         }
@@ -761,7 +761,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                 else
                 {
                     // Offline is recorded without any attempt, and the method returns null.
-                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.DeviceOffline.GetHashCode();
+                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.DeviceOffline.GetHashCode();
                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.DeviceOffline;
                     LOG.Warn("No Internet Available");
                 }
@@ -904,7 +904,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                         _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                         _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                         _proxyOutputDecision.HadProxyWorked = true;
-                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                         _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
@@ -939,7 +939,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                             {
                                                 useAuthProxy = true;
                                             }
-                                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
                                             proxyError = "Kinesis Put Record Failure without using Auth Proxy, WebException: " + ex.Message;
                                             if (ex.InnerException != null)
@@ -958,7 +958,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                         }
                                         catch (Exception ex)
                                         {
-                                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
 
                                             proxyError = "Kinesis Put Record Failure without using Auth Proxy, Exception: " + ex.Message;
@@ -1043,7 +1043,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     }                                                                  
                                                                     catch (System.Net.WebException ex)
                                                                     {
-                                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
 
                                                                         proxyError = "Kinesis Put Record Failure using User Auth Proxy, WebException: " + ex.Message;
@@ -1060,7 +1060,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     }
                                                                     catch (Exception ex)
                                                                     {
-                                                                        _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                                        _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
 
                                                                         proxyError = "Kinesis Put Record Failure using User Auth Proxy, Exception: " + ex.Message;
@@ -1084,7 +1084,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                                     _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                                     _proxyOutputDecision.HadProxyWorked = true;
-                                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                                     _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
@@ -1139,7 +1139,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
                                                                 _tacDevicePolicy.Action = Enums.DevicePolicyEnums.ActionEnum.AwsKinesis;
                                                                 _proxyOutputDecision.HadProxyWorked = true;
-                                                                _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                                                _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                                                 _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                                 _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
@@ -1166,7 +1166,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 }
                                                 catch (System.Net.WebException ex)
                                                 {
-                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
 
                                                     proxyError = "Kinesis Put Record Failure using Computer Auth Proxy, WebException: " + ex.Message;
@@ -1183,7 +1183,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
+                                                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException.GetHashCode();
                                                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.WebException;
 
                                                     proxyError = "Kinesis Put Record Failure using Computer Auth Proxy, Exception: " + ex.Message;
@@ -1230,7 +1230,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                 _tacDevicePolicy.Policy = Enums.DevicePolicyEnums.PolicyEnum.Direct;
                                 _tacDevicePolicy.CurrentValue = "Direct";
                                 _tacDevicePolicy.ActionStatus = Enums.DevicePolicyEnums.ActionStatusEnum.Success;
-                                _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
+                                _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None.GetHashCode();
                                 _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                 _proxyOutputDecision.HadDirectWorked = true;
                                 return response;
@@ -1238,7 +1238,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                         }                       
                         catch (System.Net.WebException ex2)
                         {
-                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
+                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy;
                            
 
@@ -1255,7 +1255,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                         }
                         catch (Exception ex3)
                         {
-                            _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
+                            _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy;                   
 
                             error = "Kinesis Put Record Failure No Proxy, Exception: " + ex3.Message;
@@ -1285,7 +1285,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                 }
                 else
                 {
-                    _tacDevicePolicy.PolicyErrorCode = (long)Enums.DevicePolicyEnums.PolicyErrorStatusEnum.DeviceOffline.GetHashCode();
+                    _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.DeviceOffline.GetHashCode();
                     _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.DeviceOffline;                    
 
                     LOG.Warn("No Internet Available");
