@@ -167,7 +167,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                             // with the payload kind. A proxy that works for one service is
                             // therefore not promoted for the other.
                             string producerID = "Cognito" + callerMRUIdentity + ".xml";
-                            var mruStoreProducer = new MRUXmlFileStore<ProxyList>(Path.Combine(Commons.Properties.TouchpointAnalyticsClientConstants.MRUFolderPath, string.Format(producerID)));
+                            var mruStoreProducer = new MRUXmlFileStore<ProxyList>(Path.Combine(Commons.Properties.TouchpointAnalyticsClientConstants.MRUFolderPath, producerID));
 
                             var mruFailoverProducer = new MRUAction<ProxyList>(fullProxyList, new ProxyObjectComparer(), mruStoreProducer);
                             // The loop body is empty. Enumerating the sequence is what drives the
@@ -278,10 +278,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 try
                                                 {
                                                     SafeTokenHandle safeTokenHandle;
-                                                    UInt32 dwSessionId = 0;
 
                                                     // Obtain the currently active session Id for the local system
-                                                    dwSessionId = InteractiveProcess.GetActiveSessionId();
+                                                    UInt32 dwSessionId = InteractiveProcess.GetActiveSessionId();
 
                                                     LOG.Warn(String.Format("GetSid() dwSessionId = {0}", dwSessionId));
 
@@ -468,7 +467,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                             _proxyOutputDecision.IsCurrentProxyPresent = true;
                             LOG.Info("kinesis url : " + _kinesisClient.Config.DetermineServiceURL());
                             string producerId = "Kinesis" + callerMRUIdentity + ".xml";
-                            var mruStoreProducer = new MRUXmlFileStore<ProxyList>(Path.Combine(Commons.Properties.TouchpointAnalyticsClientConstants.MRUFolderPath, string.Format(producerId)));
+                            var mruStoreProducer = new MRUXmlFileStore<ProxyList>(Path.Combine(Commons.Properties.TouchpointAnalyticsClientConstants.MRUFolderPath, producerId));
 
                             var mruFailoverProducer = new MRUAction<ProxyList>(fullProxyList, new ProxyObjectComparer(), mruStoreProducer);
                             foreach (var proxyItem in mruFailoverProducer.TryNextAction((proxyInfo) =>
@@ -565,10 +564,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 try
                                                 {
                                                     SafeTokenHandle safeTokenHandle;
-                                                    UInt32 dwSessionId = 0;
 
                                                     // Obtain the currently active session Id for the local system
-                                                    dwSessionId = InteractiveProcess.GetActiveSessionId();
+                                                    UInt32 dwSessionId = InteractiveProcess.GetActiveSessionId();
 
                                                     LOG.Warn(String.Format("GetSid() dwSessionId = {0}", dwSessionId));
 
@@ -869,7 +867,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                             // This shares the MRU file name with the direct put step, so a proxy
                             // that works on either path is promoted for both.
                             var mruStoreProducer = new MRUXmlFileStore<ProxyList>(Path.Combine(Commons.Properties.TouchpointAnalyticsClientConstants.MRUFolderPath,
-                                string.Format("Kinesis"+callerMRUIdentity+".xml")));
+                                "Kinesis"+callerMRUIdentity+".xml"));
 
                             var mruFailoverProducer = new MRUAction<ProxyList>(fullProxyList, new ProxyObjectComparer(), mruStoreProducer);
                             foreach (var proxyItem in mruFailoverProducer.TryNextAction((proxyInfo) =>
@@ -909,7 +907,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                         _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
                                                         string error1 = String.Format("Kinesis Put Record successful without using Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                        LOG.Warn(error1 ?? "");
+                                                        LOG.Warn(error1);
                                                         // Diagnostic event-log entries are written only on
                                                         // the first pass, which keeps the event log from
                                                         // filling up over the retries.
@@ -923,7 +921,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                     else
                                                     {
                                                         string error2 = String.Format("Kinesis Put Record without using Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                        LOG.Warn(error2 ?? "");
+                                                        LOG.Warn(error2);
                                                         if (retry == 1)
                                                         {
                                                             EventLogUtils.WriteEntryInEvents(error2, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
@@ -986,10 +984,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 try
                                                 {
                                                     SafeTokenHandle safeTokenHandle;
-                                                    UInt32 dwSessionId = 0;
 
                                                     // Obtain the currently active session Id for the local system
-                                                    dwSessionId = InteractiveProcess.GetActiveSessionId();
+                                                    UInt32 dwSessionId = InteractiveProcess.GetActiveSessionId();
 
                                                     LOG.Warn(String.Format("GetSid() dwSessionId = {0}", dwSessionId));
 
@@ -1090,7 +1087,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
 
 
                                                                     string error1 = String.Format("Kinesis Put Record successful using User Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                    LOG.Warn(error1 ?? "");
+                                                                    LOG.Warn(error1);
                                                                     if (retry == 1)
                                                                     {
                                                                         EventLogUtils.WriteEntryInEvents(error1, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics,
@@ -1102,7 +1099,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 else
                                                                 {
                                                                     string error2 = String.Format("Kinesis Put Record using User Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                    LOG.Warn(error2 ?? "");
+                                                                    LOG.Warn(error2);
                                                                     if (retry == 1)
                                                                     {
                                                                         EventLogUtils.WriteEntryInEvents(error2, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
@@ -1144,7 +1141,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
                                                                 string error1 = String.Format("Kinesis Put Record successful using Computer Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                LOG.Warn(error1 ?? "");
+                                                                LOG.Warn(error1);
                                                                 if (retry == 1)
                                                                 {
                                                                     EventLogUtils.WriteEntryInEvents(error1, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
@@ -1155,7 +1152,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                             else
                                                             {
                                                                 string error2 = String.Format("Kinesis Put Record using Computer Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                LOG.Warn(error2 ?? "");
+                                                                LOG.Warn(error2);
                                                                 if (retry == 1)
                                                                 {
                                                                     EventLogUtils.WriteEntryInEvents(error2, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
@@ -1403,7 +1400,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
 
                 using (var compressedData = new MemoryStream())
                 {                   
-                    KinesisPutRecordResponse recordResponse = null;
                     // The caller id chooses the MRU file, so compressed and plain payloads keep
                     // separate proxy histories.
                     var callerId = TouchpointAnalyticsClientConstants.CompressPayloadMRU;
@@ -1420,7 +1416,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                         data.CopyTo(compressedData);
                         data.Flush();
                     }
-                    recordResponse = KinesisAPIGatewayPutRecord(callerId ,compressedData, retries);
+                    var recordResponse = KinesisAPIGatewayPutRecord(callerId ,compressedData, retries);
 
                     if (recordResponse != null && recordResponse.HttpStatusCode == System.Net.HttpStatusCode.OK && 
                         recordResponse.SequenceNumber != null && recordResponse.ShardId != null)
@@ -1441,7 +1437,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                     {
                         LOG.DebugFormat("Unsuccessful request ({0}), ID = {1}", recordResponse.HttpStatusCode, recordResponse.RequestId);
                         error += string.Format(" with response code: {0}, requestId: {1}", recordResponse.HttpStatusCode,
-                            (recordResponse.RequestId != null ? recordResponse.RequestId : "null"));
+                            recordResponse.RequestId ?? "null");
                     }
                     LOG.Error(error);
                     EventLogUtils.WriteEntryInEvents(error, EventLogEntryType.Information, WindowsEventCodes.TransferFailedToUploadFileUsingSecuredKinesisURL,
@@ -1465,7 +1461,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
         {
             using (var compressedData = new MemoryStream())
             {
-                PutRecordResponse response = null;
                 var callerId = TouchpointAnalyticsClientConstants.CompressPayloadMRU;
 
                 if (CompressPayload)
@@ -1478,7 +1473,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                     data.CopyTo(compressedData);
                     data.Flush();
                 }
-                response = KinesisPutRecordRequest(streamName, callerId, compressedData, retries);
+                var response = KinesisPutRecordRequest(streamName, callerId, compressedData, retries);
 
                 if (response != null && response.HttpStatusCode == System.Net.HttpStatusCode.OK)
                 {
@@ -1495,7 +1490,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                 if (response != null)
                 {
                     LOG.DebugFormat("Unsuccessful request ({0}), ID = {1}, Metadata: {2}", response.HttpStatusCode,
-                        response.ResponseMetadata.RequestId, response.ResponseMetadata.Metadata.Aggregate("", (s1, pair) => s1 = s1 + ", " + pair.Key + ": " + pair.Value));
+                        response.ResponseMetadata.RequestId, response.ResponseMetadata.Metadata.Aggregate("", (s1, pair) => s1 + ", " + pair.Key + ": " + pair.Value));
                 }
 
                 return false;
