@@ -906,25 +906,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                         _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                         _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
-                                                        string error1 = String.Format("Kinesis Put Record successful without using Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                        LOG.Warn(error1);
+                                                        string message = String.Format("Kinesis Put Record successful without using Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
+                                                        LOG.Warn(message);
                                                         // Diagnostic event-log entries are written only on
                                                         // the first pass, which keeps the event log from
                                                         // filling up over the retries.
                                                         if (retry == 1)
                                                         {
-                                                            EventLogUtils.WriteEntryInEvents(error1, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics,ProviderName, EventLogEntryType.Information,"HPTADiag","IXVEVO Analytics");
+                                                            EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics,ProviderName, EventLogEntryType.Information,"HPTADiag","IXVEVO Analytics");
                                                         }
 
                                                         return true;
                                                     }
                                                     else
                                                     {
-                                                        string error2 = String.Format("Kinesis Put Record without using Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                        LOG.Warn(error2);
+                                                        string message = String.Format("Kinesis Put Record without using Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
+                                                        LOG.Warn(message);
                                                         if (retry == 1)
                                                         {
-                                                            EventLogUtils.WriteEntryInEvents(error2, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
+                                                            EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
                                                         }
                                                     }
                                                 }
@@ -998,13 +998,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                     //Check if Logon user token was successful or not
                                                     if (!bRes)
                                                     {
-                                                        int error1 = Marshal.GetLastWin32Error();
-                                                        string error3 = String.Format("User Auth Proxy: Unable to impersonation user, Logon User Token failed with error code : {0}", error1);
+                                                        int errorCode = Marshal.GetLastWin32Error();
+                                                        string message = String.Format("User Auth Proxy: Unable to impersonation user, Logon User Token failed with error code : {0}", errorCode);
                                                         
-                                                        LOG.Warn(error3);
+                                                        LOG.Warn(message);
                                                         if (retry == 1)
                                                         {
-                                                            EventLogUtils.WriteEntryInEvents(error3, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Error, "HPTADiag", "IXVEVO Analytics");
+                                                            EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Error, "HPTADiag", "IXVEVO Analytics");
                                                         }
                                                     }
                                                     else
@@ -1086,11 +1086,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                     _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
 
-                                                                    string error1 = String.Format("Kinesis Put Record successful using User Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                    LOG.Warn(error1);
+                                                                    string message = String.Format("Kinesis Put Record successful using User Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
+                                                                    LOG.Warn(message);
                                                                     if (retry == 1)
                                                                     {
-                                                                        EventLogUtils.WriteEntryInEvents(error1, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics,
+                                                                        EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics,
                                                                             ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
                                                                     }
 
@@ -1098,11 +1098,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 }
                                                                 else
                                                                 {
-                                                                    string error2 = String.Format("Kinesis Put Record using User Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                    LOG.Warn(error2);
+                                                                    string message = String.Format("Kinesis Put Record using User Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
+                                                                    LOG.Warn(message);
                                                                     if (retry == 1)
                                                                     {
-                                                                        EventLogUtils.WriteEntryInEvents(error2, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
+                                                                        EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
                                                                     }
                                                                 }
                                                             }
@@ -1140,22 +1140,22 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.None;
                                                                 _tacDevicePolicy.Method = proxyInfo.GetDeviceProxyMethodValue();
 
-                                                                string error1 = String.Format("Kinesis Put Record successful using Computer Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                LOG.Warn(error1);
+                                                                string message = String.Format("Kinesis Put Record successful using Computer Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
+                                                                LOG.Warn(message);
                                                                 if (retry == 1)
                                                                 {
-                                                                    EventLogUtils.WriteEntryInEvents(error1, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
+                                                                    EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
                                                                 }
 
                                                                 return true;
                                                             }
                                                             else
                                                             {
-                                                                string error2 = String.Format("Kinesis Put Record using Computer Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                LOG.Warn(error2);
+                                                                string message = String.Format("Kinesis Put Record using Computer Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
+                                                                LOG.Warn(message);
                                                                 if (retry == 1)
                                                                 {
-                                                                    EventLogUtils.WriteEntryInEvents(error2, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
+                                                                    EventLogUtils.WriteEntryInEvents(message, EventLogEntryType.Information, WindowsEventCodes.TransferUploadProxyDiagnostics, ProviderName, EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
                                                                 }
                                                             }
                                                         }
@@ -1233,32 +1233,32 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                 return response;
                             }
                         }                       
-                        catch (System.Net.WebException ex2)
+                        catch (System.Net.WebException ex)
                         {
                             _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy;
                            
 
-                            error = "Kinesis Put Record Failure No Proxy, Exception: " + ex2.Message;
-                            if (ex2.InnerException != null)
+                            error = "Kinesis Put Record Failure No Proxy, Exception: " + ex.Message;
+                            if (ex.InnerException != null)
                             {
-                                if (ex2.InnerException.Message.Contains("Could not establish trust relationship for the SSL/TLS secure channel"))
+                                if (ex.InnerException.Message.Contains("Could not establish trust relationship for the SSL/TLS secure channel"))
                                 {
                                     error += string.Format(", Device Current DateTime: {0}", DateTime.UtcNow);
                                 }
-                                error += ", Inner Exception: " + ex2.InnerException.Message;
+                                error += ", Inner Exception: " + ex.InnerException.Message;
                             }
                             LOG.Warn(error);
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
                             _tacDevicePolicy.PolicyErrorCode = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy.GetHashCode();
                             _tacDevicePolicy.PolicyErrorMsg = Enums.DevicePolicyEnums.PolicyErrorStatusEnum.MicroserviceNoProxy;                   
 
-                            error = "Kinesis Put Record Failure No Proxy, Exception: " + ex3.Message;
-                            if (ex3.InnerException != null)
+                            error = "Kinesis Put Record Failure No Proxy, Exception: " + ex.Message;
+                            if (ex.InnerException != null)
                             {
-                                error += ", Inner Exception: " + ex3.InnerException.Message;
+                                error += ", Inner Exception: " + ex.InnerException.Message;
                             }
                             LOG.Warn(error);
                         }
