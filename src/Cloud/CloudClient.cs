@@ -138,12 +138,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
 
             if (uploadResult)
             {
-                string verb = "Copying";
-                string pastTense = "copied";
-
-                LOG.Debug($"{verb} file [{fileToUpload.FullName}] to uploaded files folder");
+                LOG.Debug($"Copying file [{fileToUpload.FullName}] to uploaded files folder");
                 _folderManager.CopyToUploaded(fileToUpload.FullName, out fileDestination, moveInsteadOfCopying);
-                LOG.Debug($"Success! File [{fileToUpload.FullName}] {pastTense} to uploaded files folder");
+                LOG.Debug($"Success! File [{fileToUpload.FullName}] copied to uploaded files folder");
             }
             else
             {
@@ -385,11 +382,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
 
                 // The whole file is rewritten without the matching lines, so every duplicate of
                 // the entry is removed.
-                using (StreamWriter stream2 = new StreamWriter(_currentUploadsListFile.FullName))
+                using (StreamWriter writer = new StreamWriter(_currentUploadsListFile.FullName))
                 {
                     foreach (string item in currentUploadsList)
                     {
-                        stream2.WriteLine(item);
+                        writer.WriteLine(item);
                     }
                 }
             }
@@ -512,7 +509,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose(bool b)
+        protected virtual void Dispose(bool disposing)
         {
             _currentUploadsFileLock.Close();
             _currentUploadsFileLock = null;

@@ -43,10 +43,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                 bool? compressedPayload = TaConfigurationFile.Instance.ReadBool("transfer.compressedPayload");
 
                 // As by now, we only have Kinesis Streams as a connection
-                string DESTINATION = TaConfigurationFile.Instance.ReadString("transfer.cloudDestination");
+                string destination = TaConfigurationFile.Instance.ReadString("transfer.cloudDestination");
                 // Only "kinesis" in any letter case is accepted; an empty or other destination
                 // throws, and that exception is swallowed below.
-                if (!string.IsNullOrEmpty(DESTINATION) && DESTINATION.ToUpper() == "KINESIS")
+                if (!string.IsNullOrEmpty(destination) && destination.ToUpper() == "KINESIS")
                 {
                     _cloudClient = new ConnectionBuilder().SetAmazonProperties(cloudProperties)
                                                           .Build(ConnectionPolicy.AMAZON_KINESIS);
@@ -61,7 +61,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                
                 else
                 {
-                    throw new NotImplementedException($"Destination {DESTINATION} is not a valid one");
+                    throw new NotImplementedException($"Destination {destination} is not a valid one");
                 }
 
                 // A missing compressedPayload flag means uncompressed.

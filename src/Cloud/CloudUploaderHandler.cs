@@ -229,7 +229,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
             bool result = false;
             try
             {
-                var x = JObject.Parse(content);
+                JObject.Parse(content);
                 result = true;
             }
             catch (Exception)
