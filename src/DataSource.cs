@@ -24,9 +24,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API
         {
             // Creates an instance of P through its parameterless constructor, only to find the
             // history file that belongs to this provider.
-            var activator = Activator.CreateInstance(typeof(P));
             // The second argument is 10485760 bytes, which is 10 × 1024 × 1024.
-            HistoryFile history = HistoryFile.FileForProvider((Provider)activator, 10485760);
+            HistoryFile history = HistoryFile.FileForProvider((Provider)Activator.CreateInstance(typeof(P)), 10485760);
 
             // listingCriteria filters the items as they load. When loadFromOldHistory is true,
             // older history files are read as well.

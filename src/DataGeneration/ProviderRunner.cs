@@ -355,11 +355,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 
 			Interlocked.Increment(ref _totalDataClasses);
 			lock (TotalNumberOfDataClassesOfType) {
-				var d = (DataClass) dataClass;
 				var type = dataClass.GetType();
 				var currentInstance = TotalNumberOfDataClassesOfType[type] + 1;
 				TotalNumberOfDataClassesOfType[type] = currentInstance;
-				d.Instance = currentInstance;
+				dataClass.Instance = currentInstance;
 			}
 			lock (DataClassesOfProvider) {
 				DataClassesOfProvider[provider].Add(dataClass);
@@ -537,7 +536,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
                                 {
                                     content = CryptoUtils.DecryptString(content);
                                 }
-								if (!string.IsNullOrEmpty(content) && !String.IsNullOrEmpty(content))
+								if (!string.IsNullOrEmpty(content))
 								{
 									if (fileInfo.Name.Equals("WindowsRunTime.json"))
 									{
