@@ -84,14 +84,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 this._networkOutCounters.Add(new PerformanceCounter("Network Interface", "Bytes Sent/sec", name));
             }
 
-            ProviderDataQuery q = new ProviderDataQuery("SELECT * FROM Win32_VideoController");
-            while (q.MoveNext())
+            ProviderDataQuery query = new ProviderDataQuery("SELECT * FROM Win32_VideoController");
+            while (query.MoveNext())
             {
                 // Uses the first video controller that reports a positive color depth. For
                 // example, AdapterRAM 4294967296 gives 4294967296 / 1024 / 1024 = 4096 MB.
-                if (q.ReadInt("CurrentBitsPerPixel") > 0)
+                if (query.ReadInt("CurrentBitsPerPixel") > 0)
                 {
-                    _gRamSize = (int)(q.ReadLong("AdapterRAM") / 1024 / 1024);
+                    _gRamSize = (int)(query.ReadLong("AdapterRAM") / 1024 / 1024);
                     break;
                 }
             }
@@ -149,24 +149,24 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
             double? systemGRamLoad = null;
             double? systemDiskReadLoad = null;
             double? systemDiskWriteLoad = null;
-            double wifiIN = 0.0;
-            double wifiOUT = 0.0;
+            double networkIn = 0.0;
+            double networkOut = 0.0;
 
             // NETWORK INFORMATION
             foreach (var item in _networkInCounters)
             {
                 // Adds up the bytes per second of every interface. The first call to NextValue on
                 // a rate counter returns 0, so the first tick reports no traffic.
-                wifiIN += item.NextValue();
+                networkIn += item.NextValue();
             }
             foreach (var item in _networkOutCounters)
             {
-                wifiOUT += item.NextValue();
+                networkOut += item.NextValue();
             }
 
             // DISK INFORMATION
-            systemDiskReadLoad = (double)_globalDiskRead.NextValue();
-            systemDiskWriteLoad = (double)_globalDiskWrite.NextValue();
+            systemDiskReadLoad = _globalDiskRead.NextValue();
+            systemDiskWriteLoad = _globalDiskWrite.NextValue();
             
 
             PerformanceSnapshot snapshot = new PerformanceSnapshot()
@@ -181,9 +181,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 SystemDiskRead = systemDiskReadLoad != null ? (double)systemDiskReadLoad / 1024.0 : 0.0,
                 SystemDiskWrite = systemDiskWriteLoad != null ? (double)systemDiskWriteLoad / 1024.0 : 0.0,
                 SystemGpuLoad = systemGpuLoad != null ? (double)systemGpuLoad : 0.0,
-                SystemGRamInUse = systemGRamLoad != null ? (double)systemGRamLoad * (double)_gRamSize / 100.0 : 0.0,
-                SystemNetworkIn = wifiIN / 1024.0,
-                SystemNetworkOut = wifiOUT / 1024.0
+                SystemGRamInUse = systemGRamLoad != null ? (double)systemGRamLoad * _gRamSize / 100.0 : 0.0,
+                SystemNetworkIn = networkIn / 1024.0,
+                SystemNetworkOut = networkOut / 1024.0
             };
 
             // Takes the lock on AllSnapshots that FlushSnapshotsToCsvFile holds while it writes.
@@ -329,11 +329,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
             NumberFormatInfo format = new CultureInfo("en-US", false).NumberFormat;
             // If the GPU memory size is known, the stored value is treated as a percentage. For
             // example, 4096 MB × 25 / 100 = 1024 MB. Otherwise the value is written as it is.
-            double systemGRamInGBIfAvailable = gRamSize > 0 ? gRamSize * SystemGRamInUse / 100.0 : SystemGRamInUse;
+            double systemGRamInMBIfAvailable = gRamSize > 0 ? gRamSize * SystemGRamInUse / 100.0 : SystemGRamInUse;
 
             // The fields must stay in the same order as the header written in
             // FlushSnapshotsToCsvFile.
-            return DateTime.ToString("yyyy-MM-dd HH:mm:ss") + ";" + CpuLoad.ToString("F2", format) + ";" + MemInUse.ToString("F2", format) + ";" + IORead.ToString("F2", format) + ";" + IOWrite.ToString("F2", format) + ";" + SystemCpuLoad.ToString("F2", format) + ";" + SystemRamInUse.ToString("F2", format) + ";" + SystemDiskRead.ToString("F2", format) + ";" + SystemDiskWrite.ToString("F2", format) + ";" + SystemGpuLoad.ToString("F2", format) + ";" + systemGRamInGBIfAvailable.ToString("F2", format) + ";" + SystemNetworkIn.ToString("F2", format) + ";" + SystemNetworkOut.ToString("F2", format);
+            return DateTime.ToString("yyyy-MM-dd HH:mm:ss") + ";" + CpuLoad.ToString("F2", format) + ";" + MemInUse.ToString("F2", format) + ";" + IORead.ToString("F2", format) + ";" + IOWrite.ToString("F2", format) + ";" + SystemCpuLoad.ToString("F2", format) + ";" + SystemRamInUse.ToString("F2", format) + ";" + SystemDiskRead.ToString("F2", format) + ";" + SystemDiskWrite.ToString("F2", format) + ";" + SystemGpuLoad.ToString("F2", format) + ";" + systemGRamInMBIfAvailable.ToString("F2", format) + ";" + SystemNetworkIn.ToString("F2", format) + ";" + SystemNetworkOut.ToString("F2", format);
         }
     }
 }

@@ -49,19 +49,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
         private long _sampleInterval;
         
         private double _currentCpu;
-        private double _averageCpu;
+        private double _totalCpu;
         private double _peakCpu;
 
         private double _currentMemory;
-        private double _averageMemory;
+        private double _totalMemory;
         private double _peakMemory;
 
         private double _currentIoRead;
-        private double _averageIoRead;
+        private double _totalIoRead;
         private double _peakIoRead;
 
         private double _currentIoWrite;
-        private double _averageIoWrite;
+        private double _totalIoWrite;
         private double _peakIoWrite;
 
         private long _tickCounter;
@@ -160,7 +160,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 // The totals are sums over ticks, so dividing by the tick count gives the mean.
                 // Zero ticks is treated as one to avoid dividing by zero. Ticks are counted even
                 // when no read happens, so the average can be lower than the true mean.
-                return _averageCpu / (_tickCounter == 0 ? 1 : _tickCounter);
+                return _totalCpu / (_tickCounter == 0 ? 1 : _tickCounter);
             }
         }
 
@@ -175,7 +175,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 {
                     return null;
                 }
-                return _averageIoRead / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
+                return _totalIoRead / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
             }
         }
 
@@ -190,7 +190,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 {
                     return null;
                 }
-                return _averageIoWrite / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
+                return _totalIoWrite / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
             }
         }
 
@@ -205,7 +205,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 {
                     return null;
                 }
-                return _averageMemory / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
+                return _totalMemory / (_tickCounter == 0 ? 1 : _tickCounter) / 1024 / 1024;
             }
         }
 
@@ -367,10 +367,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                     _currentIoWrite = ioW;
                     _currentMemory = memory;
 
-                    _averageCpu += cpu;
-                    _averageIoRead += ioR;
-                    _averageIoWrite += ioW;
-                    _averageMemory += memory;
+                    _totalCpu += cpu;
+                    _totalIoRead += ioR;
+                    _totalIoWrite += ioW;
+                    _totalMemory += memory;
 
                     // The peak memory comes from the "Working Set Peak" counter, not from the
                     // largest working set sampled here.
@@ -445,7 +445,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
         /// </summary>
         public void ResetCounters()
         {
-            _averageCpu = _averageIoRead = _averageIoWrite = _averageMemory = _peakMemory = _peakCpu = _peakIoRead = _peakIoWrite = _tickCounter = 0;
+            _totalCpu = _totalIoRead = _totalIoWrite = _totalMemory = _peakMemory = _peakCpu = _peakIoRead = _peakIoWrite = _tickCounter = 0;
         }
     }
 }
