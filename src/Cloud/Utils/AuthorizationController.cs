@@ -29,8 +29,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             lock (_MUTEX)
             {
                 // Check if uninstall is requested under the 'install.appUninstall' flag
-                bool? isApplicationUnistallRequested = TaConfigurationFile.Instance.ReadBool("install.appUninstall");
-                if (isApplicationUnistallRequested != null && isApplicationUnistallRequested.Value)
+                bool? isApplicationUninstallRequested = TaConfigurationFile.Instance.ReadBool("install.appUninstall");
+                if (isApplicationUninstallRequested != null && isApplicationUninstallRequested.Value)
                 {
                     // Don't proceed further, throw an exception and avoid checking the rest of the payload
                     throw new AuthorizationControlException(ERROR_MESSAGE_APP_UNINSTALL, ControlInterventionLevel.UNINSTALL);

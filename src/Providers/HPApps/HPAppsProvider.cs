@@ -69,7 +69,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
             }
         }
 
-        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassCollector)
         {
             //validate if the configuration for this providert exists
             List<string> providerConfigurations = TaConfigurationFile.Instance.ReadList<string>("providers.HPApps.configs");
@@ -88,7 +88,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
             {
                 // Each entry must look like name,major.minor,size, e.g. "MyApp,1.0,500"; a single
                 // bad entry stops the whole provider for this run.
-                if (providerConfigurations.Any<string>((configString) => !(new Regex(@"^.+?,\d+\.\d+,\d+$")).IsMatch(configString)))
+                if (providerConfigurations.Any((configString) => !(new Regex(@"^.+?,\d+\.\d+,\d+$")).IsMatch(configString)))
                 {
                     LOG.Warn("Configuration string doesn't match expected format");
                     EventLogUtils.WriteEntryInEvents("Configuration string doesn't match expected format", EventLogEntryType.Warning, WindowsEventCodes.PROVIDER_CONFIGURATION_ERRORS);
@@ -98,13 +98,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
 
             List<AppCollectionStatus> appCollectionStatusList = new List<AppCollectionStatus>();
 
-            List<ConfigurationUtils.AppConfig> appConfigs = ConfigurationUtils.ParseExternalAppConfigs((providerConfigurations));
+            List<ConfigurationUtils.AppConfig> appConfigs = ConfigurationUtils.ParseExternalAppConfigs(providerConfigurations);
             foreach(HPAppMetadata metadata in AppsMetadata)
             {
                 if (ConfigurationValidation)
                 {
                     // App names are compared case-insensitively against the metadata folder name.
-                    if (!appConfigs.Any<ConfigurationUtils.AppConfig>(config => config.Name.ToLower() == metadata.AppName.ToLower()))
+                    if (!appConfigs.Any(config => config.Name.ToLower() == metadata.AppName.ToLower()))
                     {
                         LOG.InfoFormat("App {0} not found in configuration, data won't be uploaded", metadata.AppName);
                         LogMessage(MessageLevel.WARN, _baseDataClassDirectory, metadata.AppName, "This app isn't on configuration, data won't be uploaded");
@@ -162,7 +162,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
                             else
                             {
                                 LOG.WarnFormat("App {0} exceeded its daily quota for day {1}", metadata.AppName, day.Key);
-                                LogMessage(MessageLevel.WARN, _baseDataClassDirectory, metadata.AppName, string.Format("Quota exceeded for day: " + day.Key));
+                                LogMessage(MessageLevel.WARN, _baseDataClassDirectory, metadata.AppName, "Quota exceeded for day: " + day.Key);
                                 // This return only leaves the lambda for the current file, so
                                 // ForEach moves on to later files of the same day, and a smaller
                                 // file can still fit under the quota after a larger one was
@@ -188,7 +188,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
 
                 // Collection runs only after all quota decisions are made; each processed file is
                 // deleted by CollectDataClassesFromFile.
-                filesToProcess.ForEach(file => CollectDataClassesFromFile(metadata, file, dataClassColector));
+                filesToProcess.ForEach(file => CollectDataClassesFromFile(metadata, file, dataClassCollector));
 
                 // for each app which was processed, save the last collected time
                 appCollectionStatusList.Add(new AppCollectionStatus() { AppName = metadata.AppName, LastCollectionDate = DateTime.Now });
@@ -199,7 +199,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
             providerStateFile.WriteToFile(JsonConvert.SerializeObject(appCollectionStatusList));
         }
 
-        private void CollectDataClassesFromFile(HPAppMetadata metadata, FileInfo file, IDataClassCollector dataClassColector)
+        private void CollectDataClassesFromFile(HPAppMetadata metadata, FileInfo file, IDataClassCollector dataClassCollector)
         {
             LOG.DebugFormat("Collecting data for app {0} in file {1}", metadata.AppName, file.Name);
             
@@ -225,7 +225,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
                 foreach (JObject aEventJSON in ((JArray)JObject.Parse(fileContent).SelectToken("events")))
                 {
                     // Get the App Session metadata
-                    AppSession appSession = (AppSession)aEventJSON.SelectToken("appsession").ToObject(typeof(AppSession));
+                    AppSession appSession = aEventJSON.SelectToken("appsession").ToObject<AppSession>();
 
                     // Parse the HPApp DataClass list for a single event
                     foreach(JObject dataClassJSON in (JArray)aEventJSON.SelectToken("data"))
@@ -409,7 +409,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
                             }
 
                             // Save the dataclass
-                            dataClassColector.Collect(this, dataClass, true);
+                            dataClassCollector.Collect(this, dataClass, true);
                             validEventCount++;
                         }
                         catch (Exception ex){
