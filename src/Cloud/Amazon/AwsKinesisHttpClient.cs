@@ -151,7 +151,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                             awsReqId = requestId.First();
                         }
 
-                        return Tuple.Create<string, System.Net.HttpStatusCode>(awsReqId, httpResponse.StatusCode);
+                        return Tuple.Create(awsReqId, httpResponse.StatusCode);
                     }
                 }
             }

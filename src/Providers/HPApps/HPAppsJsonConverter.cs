@@ -71,10 +71,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps
                 }
                 else
                 {
-                    var prop = sp.GetValue(appSession);
-                    if (prop != null)
+                    var propertyValue = sp.GetValue(appSession);
+                    if (propertyValue != null)
                     {
-                        j.Add("S." + jprop.PropertyName, Newtonsoft.Json.Linq.JToken.FromObject(prop));
+                        j.Add("S." + jprop.PropertyName, Newtonsoft.Json.Linq.JToken.FromObject(propertyValue));
                     }
                 }
             }
