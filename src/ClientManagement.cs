@@ -48,12 +48,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.API
             });
             
             // Raising events must be on for Exited to fire. The handler reads the process id once
-            // the process has ended, then releases the process object.
+            // the process has ended. Disposing a process re-arms Exited, which WaitForExit raises as
+            // well, so the handler releases the process object only when nothing waits for it.
             process.EnableRaisingEvents = true;
             process.Exited += (sender, e) =>
             {
                 TouchpointAnalyticsClient_Exited(sender, e, process.Id);
-                process.Dispose();
+                if (!waitUntilFinished)
+                {
+                    process.Dispose();
+                }
             };
 
             if (waitUntilFinished)
@@ -61,6 +65,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API
                 process.WaitForExit();
                 // Waits another second after the process exits before the quota is reset.
                 Thread.Sleep(1000);
+                process.Dispose();
             }
 
             // The quota is reset on every launch, whether or not the method waited for the process
